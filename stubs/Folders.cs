@@ -1,5 +1,4 @@
 // Stand-in for the host program's API (its Providers assembly): not the host's code, only what this plug-in calls.
-using System;
 
 namespace Providers
 {
