@@ -55,7 +55,7 @@ namespace SearchOnline.Tests
                 {
                     database.Open();
                     SQLiteCommand command = database.CreateCommand();
-                    command.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Source", "SearchOnline", "Content.sql")) + rows;
+                    command.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Content.sql")) + rows;
                     command.ExecuteNonQuery();
                 }
             }
