@@ -399,12 +399,9 @@ namespace SearchOnline
             DbDataReader reader = Database.BeginTemplateCategorySearch(category);
 
             // get the category information for this item
-            string dir = null, catname = null, title = null;
-            while (Database.ReadNext(reader, Language, ref dir, ref catname, ref title))
+            string filePath = null, catname = null, title = null;
+            while (Database.ReadNext(reader, Language, ref filePath, ref catname, ref title))
             {
-                // generate a fully qualified file path
-                string filePath = dir;
-
                 if (!File.Exists(filePath))
                     continue;             // Its possible we have stale results in database.
 
@@ -567,12 +564,12 @@ namespace SearchOnline
             }
 
             string filename;
-            string directory = null;
-            int nPath = 0;
+            string name = null;
+            int nParentID = 0;
             int nAssetTypeIndex = 0;
             int nAssetSubTypeIndex = 0;
             int nFileID = 0;
-            while (m_Provider.Database.ReadNext(reader, ref nFileID, ref directory, ref nPath, ref nAssetTypeIndex, ref nAssetSubTypeIndex))
+            while (m_Provider.Database.ReadNext(reader, ref nFileID, ref name, ref nParentID, ref nAssetTypeIndex, ref nAssetSubTypeIndex))
             {
                 // Does the user want to cancel?
                 if (CancellationPending)
@@ -599,7 +596,7 @@ namespace SearchOnline
                 
                 int nBrowsable = 1;
                 // generate a fully qualified file path
-                filename = m_Provider.Database.GetFullPath(directory, nPath, ref nBrowsable);
+                filename = m_Provider.Database.GetFullPath(name, nParentID, ref nBrowsable);
 
                 // check if this path is under the target dir(in. if the target dir is given). 
                 if (path != null &&
