@@ -14,7 +14,7 @@ using Xunit;
 namespace SearchOnline.Tests
 {
     /// <summary>
-    /// The jobs of the Network provider, run as the host runs them, on content folders made from Content.sql.
+    /// What the Network provider does, run as the host runs it, on content folders made from Content.sql.
     /// </summary>
     public class NetworkProviderTests
     {
@@ -83,7 +83,7 @@ namespace SearchOnline.Tests
         }
 
         [Fact]
-        public void Job1_LoadsTheContentFolderOfTheMediaKey()
+        public void LoadsTheContentFolderOfTheMediaKey()
         {
             NetworkProvider provider = Load(Root);
 
@@ -92,7 +92,7 @@ namespace SearchOnline.Tests
         }
 
         [Fact]
-        public void Job2_PresentsItselfOnTheHomePage()
+        public void PresentsItselfOnTheHomePage()
         {
             NetworkProvider provider = Load(Root);
 
@@ -103,7 +103,7 @@ namespace SearchOnline.Tests
         }
 
         [Fact]
-        public void Job3_BrowsesTheFolderTree_LeavingOutNonBrowsableAndMissingFolders()
+        public void BrowsesTheFolderTree_LeavingOutNonBrowsableAndMissingFolders()
         {
             NetworkProvider provider = Load(Root);
             ISearchFolder root = provider.RootFolder;
@@ -117,13 +117,13 @@ namespace SearchOnline.Tests
         }
 
         [Fact]
-        public void Job4_SearchesByKeyword_TheStartOfAKeywordOrOfAWordInIt_EachFileOnce()
+        public void SearchesByKeyword_TheStartOfAKeywordOrOfAWordInIt_EachFileOnce()
         {
             Assert.Equal(new[] { "Cars/red-car.cdr", "Cars/blue-car.jpg", "Cars/Sports/racer.cdr" }, Search(Load(Root), "car"));
         }
 
         [Fact]
-        public void Job5_BrowsesAFolder_ItsSubfoldersThenItsFiles()
+        public void BrowsesAFolder_ItsSubfoldersThenItsFiles()
         {
             NetworkProvider provider = Load(Root);
             ISearchFolder cars = provider.RootFolder.FindSubfolder("Cars");
@@ -135,7 +135,7 @@ namespace SearchOnline.Tests
         }
 
         [Fact]
-        public void Job6_SearchesTemplatesByTypeOrIndustry()
+        public void SearchesTemplatesByTypeOrIndustry()
         {
             NetworkProvider provider = Load(Root);
 
@@ -144,7 +144,7 @@ namespace SearchOnline.Tests
         }
 
         [Fact]
-        public void Job7_ListsTemplateCategoriesWithTheirFilesAndTitles()
+        public void ListsTemplateCategoriesWithTheirFilesAndTitles()
         {
             NetworkProvider provider = Load(Root);
 
@@ -157,7 +157,7 @@ namespace SearchOnline.Tests
         }
 
         [Fact]
-        public void Job8_HandsCachedMetaDataOnToTheLocalProvider()
+        public void HandsCachedMetaDataOnToTheLocalProvider()
         {
             string path = Path.Combine(Root, "Cars", "red-car.cdr");
 
